@@ -46,5 +46,30 @@ namespace PRIVINEX.Tests
                 Environment.CurrentDirectory = folder;
             }
         }
+
+        [Test]
+        public void UsbUpdateEndsInEcModeWithTheNewVersion()
+        {
+            TestHelper.Wire("1", null);
+            MainForm form = TestHelper.Open();
+            form.m_strFilename = TestHelper.WriteFirmware(0x21);
+            TestHelper.ClickStart(form, 60);
+            Assert.AreEqual("Front Base - EC_Mode Pass !", TestHelper.Text(form, "label_Update_msg"));
+            Assert.AreEqual(1, form.IsFBNeedsToBeUpgraded());
+            TestHelper.Close(form);
+        }
+
+        [Test]
+        public void StartWithAMissingImageStartsNothing()
+        {
+            TestHelper.Wire("1", null);
+            MainForm form = TestHelper.Open();
+            form.m_strFilename = TestHelper.WriteFirmware(0x21);
+            File.Delete(form.m_strFilename + ".H01");
+            TestHelper.ClickStart(form, 0);
+            Assert.AreEqual("Error : " + form.m_strFilename + ".H01 is not exist", TestHelper.Text(form, "label_Update_msg"));
+            Assert.IsFalse(form.f_updaing);
+            TestHelper.Close(form);
+        }
     }
 }

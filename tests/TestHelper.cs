@@ -46,6 +46,19 @@ namespace PRIVINEX.Tests
             File.WriteAllLines(path, lines.ToArray());
         }
 
+        /// <summary>
+        /// Writes small images FW.H00 (0x2000-0x20FF, the version at 0x2000), FW.H01 and FW.H02
+        /// (0x8000-0x80FF) to a new folder and returns their base path.
+        /// </summary>
+        public static string WriteFirmware(byte version)
+        {
+            string file = Path.Combine(NewFolder(), "FW");
+            WriteHex(file + ".H00", 0x2000, 0x20ff, version);
+            WriteHex(file + ".H01", 0x8000, 0x80ff, version);
+            WriteHex(file + ".H02", 0x8000, 0x80ff, version);
+            return file;
+        }
+
         public static string NewFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "privinex-" + Guid.NewGuid().ToString("N"));
