@@ -185,10 +185,8 @@ namespace EP_USB_TEST
                     {
                         last_block = (byte)(last_block + 1);
                     }
-                    // The total uses last_block - first_block, but the write loop covers one block
-                    // more per image. size_written can therefore pass total_size and push the
-                    // progress value above 98.
-                    total_size += last_block - first_block;
+                    // The write loop covers first_block to last_block inclusive.
+                    total_size += last_block - first_block + 1;
                     index = (byte)(index + 1);
                 }
                 // Polls the running code space. 0xBB means the bootloader is already active. 0xEC
@@ -305,9 +303,7 @@ namespace EP_USB_TEST
                             offset = (ushort)(bank * 0x200);
                             Array.Copy(buffer, offset, tw_buf, 0, 0x200);
                             // Progress runs from 10 to about 98 (0x58 = 88 steps) as blocks
-                            // complete. With a total of 40 and 20 written, that gives 54. The
-                            // count loop at the top must give a nonzero total_size, or this
-                            // divides by zero.
+                            // complete. With a total of 40 and 20 written, that gives 54.
                             int progress = ((size_written * 0x58) / total_size) + 10;
                             this.Invoke(new UpBlockProgressDelegate(this.UpBlockProgress), new object[] { progress });
                             msg = string.Format("Front Base - Programming Bk:{0:D} Adr:0x{1:X05}", (index + 1), offset);

@@ -71,5 +71,30 @@ namespace PRIVINEX.Tests
             Assert.IsFalse(form.f_updaing);
             TestHelper.Close(form);
         }
+
+        [Test]
+        public void I2cUpdateEndsWithTheBarFullAndTheNewVersion()
+        {
+            TestHelper.Wire(null, "1");
+            MainForm form = TestHelper.Open();
+            form.m_strFilename = TestHelper.WriteFirmware(0x22);
+            TestHelper.ClickStart(form, 60);
+            Assert.AreEqual("Front Base - Programming Done", TestHelper.Text(form, "label_Update_msg"));
+            System.Windows.Forms.ProgressBar bar = (System.Windows.Forms.ProgressBar)form.Controls.Find("progressBar1", true)[0];
+            Assert.AreEqual(bar.Maximum, bar.Value);
+            Assert.AreEqual(1, form.IsFBNeedsToBeUpgraded());
+            TestHelper.Close(form);
+        }
+
+        [Test]
+        public void StartWithoutAnyLinkStartsNothing()
+        {
+            MainForm form = TestHelper.Open();
+            form.m_strFilename = TestHelper.WriteFirmware(0x22);
+            TestHelper.ClickStart(form, 0);
+            Assert.AreEqual("Front Base - Could Not Find FrontBase !", TestHelper.Text(form, "label_Update_msg"));
+            Assert.IsFalse(form.f_updaing);
+            TestHelper.Close(form);
+        }
     }
 }
