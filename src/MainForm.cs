@@ -73,7 +73,7 @@ namespace EP_USB_TEST
             if (this.m_threadAutoExec != null)
             {
                 this.m_threadAutoExec.IsBackground = true;
-                this.m_threadAutoExec.Start();
+                this.Load += delegate { this.m_threadAutoExec.Start(); };
             }
         }
 
@@ -800,8 +800,8 @@ namespace EP_USB_TEST
         {
             try
             {
-                // Runs on a background thread at startup. It starts an update only if a file name
-                // was set before the thread ran.
+                // Runs on a background thread once the form loads. It starts an update only if a
+                // file name was set by then.
                 if (this.m_strFilename.Length != 0)
                 {
                     this.label_Update_msg.Text = this.m_strFilename;
