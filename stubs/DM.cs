@@ -12,7 +12,7 @@ namespace EP_USB_TEST
 
     public class DM
     {
-        public const int DBT_DEVTYP_DEVICEINTERFACE = 5;
+        private const int DBT_DEVTYP_DEVICEINTERFACE = 5;
         private const int WM_DEVICECHANGE = 0x219;
         private static readonly List<KeyValuePair<IntPtr, Guid>> m_registrations = new List<KeyValuePair<IntPtr, Guid>>();
 
