@@ -181,7 +181,7 @@ namespace EP_USB_TEST
                     }
                     byte first_block = (byte)(start_addr[index] / 0x200);
                     byte last_block = (byte)(end_addr[index] / 0x200);
-                    if ((end_addr[index] % 0x200) != 0)
+                    if (((end_addr[index] % 0x200) != 0) && (last_block < 0x7f))
                     {
                         last_block = (byte)(last_block + 1);
                     }
@@ -266,13 +266,14 @@ namespace EP_USB_TEST
                     }
                     byte first_block = (byte)(start_addr[index] / 0x200);
                     byte last_block = (byte)(end_addr[index] / 0x200);
-                    if ((end_addr[index] % 0x200) != 0)
+                    if (((end_addr[index] % 0x200) != 0) && (last_block < 0x7f))
                     {
                         last_block = (byte)(last_block + 1);
                     }
                     // The loop bound is inclusive and last_block was already rounded up. For
                     // 0x8000..0x81FF this gives blocks 0x40..0x41, so one extra 512-byte block
-                    // past the data is sent, padded with 0xFF.
+                    // past the data is sent, padded with 0xFF. The rounding stops at block 0x7F,
+                    // the last one inside the 64 KB image.
                     for (byte bank = first_block; bank <= last_block; bank = (byte)(bank + 1))
                     {
                         // Blocks 0x38 through 0x3F (addresses 0x7000..0x7FFF) are skipped in every
@@ -298,8 +299,8 @@ namespace EP_USB_TEST
                             {
                                 throw new Exception("Front Base - Execute 'Set Block Idx' Command Has Failed !");
                             }
-                            // This is a ushort product. Block 0x80 or above would wrap to 0, but a
-                            // ushort end address caps last_block at 0x80.
+                            // This is a ushort product. Block 0x80 or above would wrap to 0, but
+                            // last_block stops at 0x7F.
                             offset = (ushort)(bank * 0x200);
                             Array.Copy(buffer, offset, tw_buf, 0, 0x200);
                             // Progress runs from 10 to about 98 (0x58 = 88 steps) as blocks
@@ -1045,6 +1046,12 @@ namespace EP_USB_TEST
                                 }
                             }
                             while (!bIsAnyICP);
+                            // The loop's failures above leave it with is_fty cleared: no bank is
+                            // programmed then.
+                            if (!is_fty)
+                            {
+                                break;
+                            }
                         }
                         else if (start_addr[bank] > end_addr[bank])
                         {
@@ -1052,7 +1059,7 @@ namespace EP_USB_TEST
                         }
                         byte first_block = (byte)(start_addr[bank] / 0x200);
                         byte last_block = (byte)(end_addr[bank] / 0x200);
-                        if ((end_addr[bank] % 0x200) != 0)
+                        if (((end_addr[bank] % 0x200) != 0) && (last_block < 0x7f))
                         {
                             last_block = (byte)(last_block + 1);
                         }

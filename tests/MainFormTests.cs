@@ -53,9 +53,17 @@ namespace PRIVINEX.Tests
             TestHelper.Wire("1", null);
             MainForm form = TestHelper.Open();
             form.m_strFilename = TestHelper.WriteFirmware(0x21);
+            // A device that answers neither bootloader nor normal firmware is not programmed.
+            FrontBase.Mode = 0;
+            TestHelper.ClickStart(form, 10);
+            FrontBase.Mode = FrontBase.MODE_EC;
+            Assert.AreEqual("Front Base - Image Has Damaged", TestHelper.Text(form, "label_Update_msg"));
+            // Image 2 reaches 0xFFFF: the device's bytes below it stay as they were.
+            FrontBase.Flash[2][0] = 0x5a;
             TestHelper.ClickStart(form, 60);
             Assert.AreEqual("Front Base - EC_Mode Pass !", TestHelper.Text(form, "label_Update_msg"));
             Assert.AreEqual(1, form.IsFBNeedsToBeUpgraded());
+            Assert.AreEqual(0x5a, FrontBase.Flash[2][0]);
             TestHelper.Close(form);
         }
 
@@ -78,11 +86,13 @@ namespace PRIVINEX.Tests
             TestHelper.Wire(null, "1");
             MainForm form = TestHelper.Open();
             form.m_strFilename = TestHelper.WriteFirmware(0x22);
+            FrontBase.Flash[2][0] = 0x5a;
             TestHelper.ClickStart(form, 60);
             Assert.AreEqual("Front Base - Programming Done", TestHelper.Text(form, "label_Update_msg"));
             System.Windows.Forms.ProgressBar bar = (System.Windows.Forms.ProgressBar)form.Controls.Find("progressBar1", true)[0];
             Assert.AreEqual(bar.Maximum, bar.Value);
             Assert.AreEqual(1, form.IsFBNeedsToBeUpgraded());
+            Assert.AreEqual(0x5a, FrontBase.Flash[2][0]);
             TestHelper.Close(form);
         }
 

@@ -47,15 +47,16 @@ namespace PRIVINEX.Tests
         }
 
         /// <summary>
-        /// Writes small images FW.H00 (0x2000-0x20FF, the version at 0x2000), FW.H01 and FW.H02
-        /// (0x8000-0x80FF) to a new folder and returns their base path.
+        /// Writes small images FW.H00 (0x2000-0x20FF, the version at 0x2000), FW.H01 (0x8000-0x80FF)
+        /// and FW.H02 (0xFF00-0xFFFF, the top of the address space) to a new folder and returns their
+        /// base path.
         /// </summary>
         public static string WriteFirmware(byte version)
         {
             string file = Path.Combine(NewFolder(), "FW");
             WriteHex(file + ".H00", 0x2000, 0x20ff, version);
             WriteHex(file + ".H01", 0x8000, 0x80ff, version);
-            WriteHex(file + ".H02", 0x8000, 0x80ff, version);
+            WriteHex(file + ".H02", 0xff00, 0xffff, version);
             return file;
         }
 
@@ -115,6 +116,7 @@ namespace PRIVINEX.Tests
         public static void ClickStart(MainForm form, int seconds)
         {
             MethodInfo click = typeof(MainForm).GetMethod("BTN_Update_Start_Click", BindingFlags.Instance | BindingFlags.NonPublic);
+            form.m_bUpdateProcessDone = false;
             form.Invoke(new MethodInvoker(delegate { click.Invoke(form, new object[] { form, EventArgs.Empty }); }));
             for (int i = 0; (i < seconds * 10) && !form.m_bUpdateProcessDone; i++)
             {
