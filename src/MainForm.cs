@@ -802,22 +802,22 @@ namespace EP_USB_TEST
             try
             {
                 // Runs on a background thread once the form loads. It starts an update only if a
-                // file name was set by then.
+                // file name was set by then, on the form's own thread as the Start button does.
                 if (this.m_strFilename.Length != 0)
                 {
-                    this.label_Update_msg.Text = this.m_strFilename;
-                    this.StartUpdateProcess();
+                    this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { this.m_strFilename, Color.Gray });
+                    this.Invoke(new MethodInvoker(this.StartUpdateProcess));
                 }
                 if (this.m_bExecutedByConsole)
                 {
-                    // Polls every second until either update worker signals completion, then
-                    // closes the form.
-                    while (!this.m_bUpdateProcessDone)
+                    // Polls every second until the update worker, if Start began one, signals
+                    // completion, then closes the form.
+                    while ((this.m_thread != null) && !this.m_bUpdateProcessDone)
                     {
                         Thread.Sleep(0x3e8);
                     }
                     Thread.Sleep(500);
-                    this.Close();
+                    this.Invoke(new MethodInvoker(this.Close));
                 }
             }
             catch (Exception exception)

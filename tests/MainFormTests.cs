@@ -2,6 +2,8 @@ namespace PRIVINEX.Tests
 {
     using System;
     using System.IO;
+    using System.Reflection;
+    using System.Threading;
     using EP_USB_TEST;
     using NUnit.Framework;
 
@@ -94,6 +96,32 @@ namespace PRIVINEX.Tests
             Assert.AreEqual(1, form.IsFBNeedsToBeUpgraded());
             Assert.AreEqual(0x5a, FrontBase.Flash[2][0]);
             TestHelper.Close(form);
+        }
+
+        [Test]
+        public void ConsoleRunLeavesTheWindowToItsOwnThread()
+        {
+            TestHelper.Wire(null, "1");
+            MainForm form = TestHelper.Open();
+            form.m_strFilename = TestHelper.WriteFirmware(0x23);
+            form.m_bExecutedByConsole = true;
+            string[] texts = null;
+            form.FormClosed += delegate { texts = new string[] { TestHelper.Text(form, "m_labelMsg"), TestHelper.Text(form, "label_Update_msg") }; };
+            // Windows Forms throws on a cross-thread call to a control once this is on, as it is
+            // under a debugger.
+            System.Windows.Forms.Control.CheckForIllegalCrossThreadCalls = true;
+            try
+            {
+                MethodInfo autoExec = typeof(MainForm).GetMethod("AutoExecProcess", BindingFlags.Instance | BindingFlags.NonPublic);
+                Thread thread = new Thread(delegate() { autoExec.Invoke(form, null); });
+                thread.Start();
+                Assert.IsTrue(thread.Join(60000));
+                Assert.AreEqual(new string[] { "IIC Detected", "Front Base - Programming Done" }, texts);
+            }
+            finally
+            {
+                System.Windows.Forms.Control.CheckForIllegalCrossThreadCalls = false;
+            }
         }
 
         [Test]

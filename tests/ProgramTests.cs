@@ -21,7 +21,7 @@ namespace PRIVINEX.Tests
             start.EnvironmentVariables["FRONTBASE_VERSION"] = version;
             using (Process process = Process.Start(start))
             {
-                process.StandardOutput.ReadToEnd();
+                process.BeginOutputReadLine();
                 if (!process.WaitForExit(seconds * 1000))
                 {
                     process.Kill();
@@ -35,6 +35,8 @@ namespace PRIVINEX.Tests
         public void FileArgumentUpdatesAndEndsByItself()
         {
             Assert.AreEqual(0, Run("\"" + TestHelper.WriteFirmware(0x22) + "\"", "11", 60));
+            // With a missing file no update starts, and the window closes all the same.
+            Assert.AreEqual(0, Run("\"" + System.IO.Path.Combine(TestHelper.NewFolder(), "FW") + "\"", "11", 30));
         }
 
         [Test]
