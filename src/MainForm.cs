@@ -152,7 +152,7 @@ namespace EP_USB_TEST
                     path = this.m_strFilename + ".H" + string.Format("{0:D02}", index);
                     if (!File.Exists(path))
                     {
-                        throw new Exception(string.Format("Front Base - " + path + " is not exist", new object[0]));
+                        throw new Exception(string.Format("Front Base - {0} is not exist", path));
                     }
                     memset(buffer, 0xff, buffer.Length);
                     IFilePaser paser = new HexFile();
@@ -169,7 +169,7 @@ namespace EP_USB_TEST
                         // the update stops before any command is sent.
                         if ((start_addr[0] == 0) || (start_addr[index] > end_addr[index]))
                         {
-                            msg = string.Format("File(" + path + ") is not correct [0x{0:X4} - 0x{1:X4}]", start_addr[index], end_addr[index]);
+                            msg = string.Format("File({0}) is not correct [0x{1:X4} - 0x{2:X4}]", path, start_addr[index], end_addr[index]);
                             throw new Exception(msg);
                         }
                     }
@@ -239,7 +239,7 @@ namespace EP_USB_TEST
                     path = this.m_strFilename + ".H" + string.Format("{0:D02}", index);
                     if (!File.Exists(path))
                     {
-                        throw new Exception(string.Format("Front Base - " + path + " is not exist", new object[0]));
+                        throw new Exception(string.Format("Front Base - {0} is not exist", path));
                     }
                     memset(buffer, 0xff, buffer.Length);
                     IFilePaser paser = new HexFile();
@@ -252,7 +252,7 @@ namespace EP_USB_TEST
                     {
                         if ((start_addr[0] == 0) || (start_addr[index] > end_addr[index]))
                         {
-                            msg = string.Format("File(" + path + ") is not correct [0x{0:X4} - 0x{1:X4}]", start_addr[index], end_addr[index]);
+                            msg = string.Format("File({0}) is not correct [0x{1:X4} - 0x{2:X4}]", path, start_addr[index], end_addr[index]);
                             this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Red });
                             // Here a bad image 0 does not throw. It clears is_fty and skips all
                             // writing, but the Jump-to-EC command below is still sent.
@@ -489,7 +489,7 @@ namespace EP_USB_TEST
 
         private void HandleException(string strMsgException, int Tab_select)
         {
-            string message = string.Format("Error : " + strMsgException, new object[0]);
+            string message = string.Format("Error : {0}", strMsgException);
             int tab = Tab_select;
             // Only tab 1 shows errors. Any other value drops the message.
             if (tab != 1)
@@ -581,7 +581,7 @@ namespace EP_USB_TEST
                     file_path = path + ".H" + string.Format("{0:D02}", (int)file_index);
                     if (!File.Exists(file_path))
                     {
-                        message = string.Format("Error : " + file_path + " is not exist", new object[0]);
+                        message = string.Format("Error : {0} is not exist", file_path);
                         this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { message, Color.Red });
                         return;
                     }
@@ -847,7 +847,7 @@ namespace EP_USB_TEST
                 path = this.m_strFilename + ".H00";
                 if (!File.Exists(path))
                 {
-                    throw new Exception(string.Format("Front Base - " + path + " is not exist", new object[0]));
+                    throw new Exception(string.Format("Front Base - {0} is not exist", path));
                 }
                 memset(buffer, 0xff, buffer.Length);
                 IFilePaser paser = new HexFile();
@@ -953,7 +953,7 @@ namespace EP_USB_TEST
                         {
                             if ((start_addr[0] == 0) || (start_addr[bank] > end_addr[bank]))
                             {
-                                msg = string.Format("File(" + path + ") is not correct [0x{0:X4} - 0x{1:X4}]", start_addr[bank], end_addr[bank]);
+                                msg = string.Format("File({0}) is not correct [0x{1:X4} - 0x{2:X4}]", path, start_addr[bank], end_addr[bank]);
                                 this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Red });
                                 is_fty = false;
                                 break;
@@ -1146,7 +1146,7 @@ namespace EP_USB_TEST
                     }
                     else
                     {
-                        msg = string.Format("Front Base - " + path + " is not exist", new object[0]);
+                        msg = string.Format("Front Base - {0} is not exist", path);
                         this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Red });
                     }
                 }
