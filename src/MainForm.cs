@@ -58,6 +58,7 @@ namespace EP_USB_TEST
             this.m_strFilename = "";
             this.InitializeComponent();
             this.InitializeNotification();
+			PRIVINEX.acpi.AcpiInit();
             this.m_strUSBSymbolicLinks = CUSB._EnumPorts_();
             if (this.m_strUSBSymbolicLinks.Length == 0)
             {
@@ -68,7 +69,6 @@ namespace EP_USB_TEST
                 this.OnUSBChanged(true);
 
             }
-			PRIVINEX.acpi.AcpiInit();
             this.m_threadAutoExec = new Thread(new ThreadStart(this.AutoExecProcess));
             if (this.m_threadAutoExec != null)
             {
@@ -329,8 +329,8 @@ namespace EP_USB_TEST
                     }
                     index = (byte)(index + 1);
                 }
-                // m_idJump2EC holds the same ID as m_idJump2BB. The value passed is what selects
-                // the target.
+                // m_idJump2EC holds the same ID as m_idJump2BB, and the value is the same 170:
+                // sent now, from the bootloader, the jump starts normal firmware.
                 ret = AcpiSet(this.m_idJump2EC, use_emcctrl4_load_start);
                 if (ret == 0)
                 {
@@ -345,11 +345,12 @@ namespace EP_USB_TEST
                     Thread.Sleep(500);
                 }
                 BTN_Update_Start.UseWaitCursor = false;
+                this.f_updaing = false;
             }
             catch (Exception exception)
             {
-                // f_updaing is cleared only on failure. After a successful run it stays true, and
-                // OnUSBChanged keeps skipping its status updates.
+                // f_updaing is cleared here on failure, and above when the run ends, so that
+                // OnUSBChanged shows the status again.
                 this.f_updaing = false;
                 this.HandleException(exception.Message, 1);
             }
@@ -1063,6 +1064,10 @@ namespace EP_USB_TEST
                         {
                             last_block = (byte)(last_block + 1);
                         }
+                        if (this.m_usb != null)
+                        {
+                            this.m_usb.Close();
+                        }
                         this.m_usb = new CUSB();
                         this.m_usb.Open(this.m_strUSBSymbolicLinks[0]);
                         // 0xAB selects which image bank the following address and block writes go
@@ -1237,6 +1242,7 @@ namespace EP_USB_TEST
                     }
                 }
                 BTN_Update_Start.UseWaitCursor= false;
+                this.f_updaing = false;
             }
             catch (Exception exception)
             {
