@@ -79,18 +79,12 @@ namespace EP_USB_TEST
 
         public uint AcpiGet(uint id, ref uint value)
         {
-           
-            uint status = 0;
-			status = PRIVINEX.acpi.AcpiGetItem(id, ref value);
-            return status;
+            return PRIVINEX.acpi.AcpiGetItem(id, ref value);
         }
 
         public uint AcpiSet(uint id, uint value)
         {
-			uint status = 0;
-
-			status = PRIVINEX.acpi.AcpiSetItem(id, value);
-            return status;
+            return PRIVINEX.acpi.AcpiSetItem(id, value);
         }
 
         public uint AcpiSetBuffer(uint id, byte[] buffer, int bufferSize)
@@ -143,7 +137,6 @@ namespace EP_USB_TEST
 
                 this.Invoke(new UpBlockProgressDelegate(this.UpBlockProgressMax), new object[] { 100 });
                 this.Invoke(new UpBlockProgressDelegate(this.UpBlockProgress), new object[] { 5 });
-                path = this.m_strFilename;
                 index = 0;
                 // First pass: parse all three images only to check their ranges and count blocks
                 // for the progress bar, before the device is touched.
@@ -418,7 +411,6 @@ namespace EP_USB_TEST
                 dev_broadcast_hdr = (DM.DEV_BROADCAST_HDR)Marshal.PtrToStructure(wndMessage.LParam, typeof(DM.DEV_BROADCAST_HDR));
                 if (5 == dev_broadcast_hdr.dbch_devicetype)
                 {
-                    DM.DEV_BROADCAST_DEVICEINTERFACE_1 dev_broadcast_deviceinterface_ = (DM.DEV_BROADCAST_DEVICEINTERFACE_1)Marshal.PtrToStructure(wndMessage.LParam, typeof(DM.DEV_BROADCAST_DEVICEINTERFACE_1));
                     // The port list is enumerated again on every interface event, rather than
                     // taken from the event itself. The connected state then depends on whether any
                     // port remains.
@@ -441,7 +433,6 @@ namespace EP_USB_TEST
         /// </summary>
         private void OnUSBChanged(bool bEnable)
         {
-            string str = string.Format(" ", new object[0]);
             if (!bEnable)
             {
                 this.m_bUsbConnected = false;
@@ -491,9 +482,8 @@ namespace EP_USB_TEST
         private void HandleException(string strMsgException, int Tab_select)
         {
             string message = string.Format("Error : {0}", strMsgException);
-            int tab = Tab_select;
             // Only tab 1 shows errors. Any other value drops the message.
-            if (tab != 1)
+            if (Tab_select != 1)
             {
                 return;
             }
@@ -522,7 +512,6 @@ namespace EP_USB_TEST
         {
             if (this.m_thread != null)
             {
-                ThreadState threadState = this.m_thread.ThreadState;
                 this.m_thread.Abort();
                 this.m_thread = null;
             }
@@ -595,7 +584,6 @@ namespace EP_USB_TEST
                 // a time.
                 if (this.m_thread != null)
                 {
-                    ThreadState threadState = this.m_thread.ThreadState;
                     this.m_thread.Abort();
                     this.m_thread = null;
                 }
@@ -604,7 +592,6 @@ namespace EP_USB_TEST
                 if (!this.m_bUsbConnected)
                 {
                     uint value = 0;
-                    status = 0;
                     status = this.AcpiGet(this.m_idConnectSts, ref value);
                     if ((status == 0) || (value == 0))
                     {
@@ -693,8 +680,7 @@ namespace EP_USB_TEST
             byte[] hex_buf = new byte[0x10000];
             ushort[] start_addr = new ushort[1];
             ushort[] end_addr = new ushort[1];
-            string filename = this.BRIVERIA_OSD_File_Name;
-            filename = this.BRIVERIA_OSD_File_Name + ".H00";
+            string filename = this.BRIVERIA_OSD_File_Name + ".H00";
             if (File.Exists(filename))
             {
                 IFilePaser paser = new HexFile();
@@ -937,7 +923,6 @@ namespace EP_USB_TEST
                 // The bar maximum starts at 300. It is reset for each image to that image's last
                 // block + 30, and block numbers are used directly as progress values.
                 this.Invoke(new UpBlockProgressDelegate(this.UpBlockProgressMax), new object[] { 300 });
-                path = this.m_strFilename;
                 for (bank = 0; bank <= 2; bank = (byte)(bank + 1))
                 {
                     path = this.m_strFilename + ".H" + string.Format("{0:D02}", bank);
