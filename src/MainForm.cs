@@ -93,14 +93,14 @@ namespace EP_USB_TEST
 
             // The parameter count is the byte count divided by four, so a 32-byte burst becomes 8
             // uints.
-            uint nParmNum = (uint)(bufferSize / (int)Marshal.SizeOf(status));
+            uint nParmNum = (uint)(bufferSize / Marshal.SizeOf(status));
             // The byte length, not the uint count, is what gets passed by reference to
             // AcpiSetItemBuffer.
             uint nParmLen = (uint)bufferSize;
             uint[] param_list = new uint[nParmNum];
             for (int index = 0; index < param_list.Length; index++)
             {
-                int idx = index * (int)Marshal.SizeOf(nParmLen);
+                int idx = index * Marshal.SizeOf(nParmLen);
                 // Packs four bytes little-endian into one uint: bytes 01 02 03 04 become
                 // 0x04030201. Any trailing bytes beyond a multiple of four are dropped.
                 param_list[index] = (uint)(((((buffer[idx + 3] << 24) | (buffer[idx + 2] << 16)) | (buffer[idx + 1] << 8)) | buffer[idx]));
@@ -361,7 +361,7 @@ namespace EP_USB_TEST
         private void InitializeNotification()
         {
             DM.DEV_BROADCAST_DEVICEINTERFACE dev_broadcast_deviceinterface = new DM.DEV_BROADCAST_DEVICEINTERFACE();
-            dev_broadcast_deviceinterface.dbcc_size = Marshal.SizeOf((object)dev_broadcast_deviceinterface);
+            dev_broadcast_deviceinterface.dbcc_size = Marshal.SizeOf(dev_broadcast_deviceinterface);
             // 5 is DBT_DEVTYP_DEVICEINTERFACE. The filter's class GUID selects which interfaces
             // are reported.
             dev_broadcast_deviceinterface.dbcc_devicetype = 5;
@@ -369,8 +369,8 @@ namespace EP_USB_TEST
             HID.HidD_GetHidGuid(ref dbcc_classguid);
             dev_broadcast_deviceinterface.dbcc_classguid = dbcc_classguid;
             IntPtr ptr = Marshal.AllocHGlobal(dev_broadcast_deviceinterface.dbcc_size);
-            Marshal.StructureToPtr((object)dev_broadcast_deviceinterface, ptr, true);
-            this.m_HidNotification = (IntPtr)DM.RegisterDeviceNotification(this.Handle, ptr, (uint)0);
+            Marshal.StructureToPtr(dev_broadcast_deviceinterface, ptr, true);
+            this.m_HidNotification = DM.RegisterDeviceNotification(this.Handle, ptr, 0);
             if (this.m_HidNotification == IntPtr.Zero)
             {
                 this.SetStatus(CMessages.GetLastWin32ErrorToString(), Color.Black);
@@ -382,8 +382,8 @@ namespace EP_USB_TEST
             Guid guid = new Guid(0x86e0d1e0, 0x8089, 0x11d0, 0x9c, 0xe4, 8, 0, 0x3e, 0x30, 0x1f, 0x73);
             dev_broadcast_deviceinterface.dbcc_classguid = guid;
             ptr = Marshal.AllocHGlobal(dev_broadcast_deviceinterface.dbcc_size);
-            Marshal.StructureToPtr((object)dev_broadcast_deviceinterface, ptr, true);
-            this.m_ComNotification = (IntPtr)DM.RegisterDeviceNotification(this.Handle, ptr, (uint)0);
+            Marshal.StructureToPtr(dev_broadcast_deviceinterface, ptr, true);
+            this.m_ComNotification = DM.RegisterDeviceNotification(this.Handle, ptr, 0);
             if (this.m_ComNotification == IntPtr.Zero)
             {
                 this.SetStatus(CMessages.GetLastWin32ErrorToString(), Color.Black);
@@ -568,7 +568,7 @@ namespace EP_USB_TEST
                 // stops the start with a message.
                 for (file_index = 0; file_index < 3; file_index = (byte)(file_index + 1))
                 {
-                    file_path = path + ".H" + string.Format("{0:D02}", (int)file_index);
+                    file_path = path + ".H" + string.Format("{0:D02}", file_index);
                     if (!File.Exists(file_path))
                     {
                         message = string.Format("Error : {0} is not exist", file_path);
