@@ -220,7 +220,7 @@ namespace EP_USB_TEST
                 ret = AcpiSet(this.m_idEnterIcp, pre_jump_bank_buffer);
                 if (ret == 0)
                 {
-                    msg = string.Format("Front Base - Execute 'Enter Icp' Command Has Failed ! ", new object[0]);
+                    msg = "Front Base - Execute 'Enter Icp' Command Has Failed ! ";
                     throw new Exception(msg);
                 }
                 this.Invoke(new UpBlockProgressDelegate(this.UpBlockProgress), new object[] { 10 });
@@ -595,13 +595,13 @@ namespace EP_USB_TEST
                     status = this.AcpiGet(this.m_idConnectSts, ref value);
                     if ((status == 0) || (value == 0))
                     {
-                        message = string.Format("Front Base - Could Not Find FrontBase !", new object[0]);
+                        message = "Front Base - Could Not Find FrontBase !";
                         this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { message, Color.Red });
                         this.Update();
                         return;
                     }
                     this.Invoke(new UpBlockMsgDelegate(this.UpBlock_ErrorMsg), new object[] { "IIC Detected", Color.Red });
-                    message = string.Format("Front Base - Do Not Remove Connector !", new object[0]);
+                    message = "Front Base - Do Not Remove Connector !";
                     this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { message, Color.Red });
                     this.Update();
                     Thread.Sleep(500);
@@ -609,7 +609,7 @@ namespace EP_USB_TEST
                 }
                 else
                 {
-                    message = string.Format("Front Base - Do Not Remove USB !", new object[0]);
+                    message = "Front Base - Do Not Remove USB !";
                     this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { message, Color.Gray });
                     this.Update();
                     Thread.Sleep(200);
@@ -965,19 +965,19 @@ namespace EP_USB_TEST
                                 if (pData[1] == 0xbb)
                                 {
                                     bIsAnyICP = true;
-                                    msg = string.Format("Front Base - (((( ICP_Mode ))))", new object[0]);
+                                    msg = "Front Base - (((( ICP_Mode ))))";
                                     this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Red });
                                 }
                                 else
                                 {
                                     if (pData[1] != 0xec)
                                     {
-                                        msg = string.Format("Front Base - Image Has Damaged", new object[0]);
+                                        msg = "Front Base - Image Has Damaged";
                                         this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Red });
                                         is_fty = false;
                                         break;
                                     }
-                                    msg = string.Format("Front Base - Jumping To ICP_Mode", new object[0]);
+                                    msg = "Front Base - Jumping To ICP_Mode";
                                     this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Gray });
                                     pData[0] = 0xbb;
                                     pData[1] = 0xbb;
@@ -988,7 +988,7 @@ namespace EP_USB_TEST
                                     b_ok = this.m_usb.CmdWriteEx(pData);
                                     if (!b_ok)
                                     {
-                                        msg = string.Format("Front Base - Jumped to ICP Failed", new object[0]);
+                                        msg = "Front Base - Jumped to ICP Failed";
                                         this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Red });
                                         is_fty = false;
                                         break;
@@ -1000,7 +1000,7 @@ namespace EP_USB_TEST
                                     this.m_usb.Close();
                                     this.m_bUsbConnected = false;
                                     Thread.Sleep(0x3e8);
-                                    msg = string.Format("Front Base - Wait For USB Enumeration ", new object[0]);
+                                    msg = "Front Base - Wait For USB Enumeration ";
                                     for (timeout = 0; timeout < 15; timeout++)
                                     {
                                         msg = msg + ".";
@@ -1015,7 +1015,7 @@ namespace EP_USB_TEST
                                         this.Invoke(new UpBlockProgressDelegate(this.UpBlockProgress), new object[] { total_size });
                                         if (this.m_bUsbConnected)
                                         {
-                                            msg = string.Format("Front Base - Ready For Programming", new object[0]);
+                                            msg = "Front Base - Ready For Programming";
                                             this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Gray });
                                             Thread.Sleep(0x5dc);
                                             break;
@@ -1024,7 +1024,7 @@ namespace EP_USB_TEST
                                     }
                                     if (!this.m_bUsbConnected && (timeout >= 15))
                                     {
-                                        msg = string.Format("Front Base - ICP_Mode Init Failed", new object[0]);
+                                        msg = "Front Base - ICP_Mode Init Failed";
                                         this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Red });
                                         is_fty = false;
                                         break;
@@ -1066,7 +1066,7 @@ namespace EP_USB_TEST
                         b_ok = this.m_usb.CmdWrite(pData, ref reg_read_result);
                         if (!b_ok)
                         {
-                            msg = string.Format("Front Base - Set Bank Failed", new object[0]);
+                            msg = "Front Base - Set Bank Failed";
                             this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Red });
                             is_fty = false;
                             break;
@@ -1145,7 +1145,7 @@ namespace EP_USB_TEST
                 this.m_usb.Close();
                 if (is_fty)
                 {
-                    msg = string.Format("Front Base - Programming Done", new object[0]);
+                    msg = "Front Base - Programming Done";
                     Thread.Sleep(500);
                     this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Gray });
                     
@@ -1156,7 +1156,7 @@ namespace EP_USB_TEST
 
                     this.m_usb = new CUSB();
                     this.m_usb.Open(this.m_strUSBSymbolicLinks[0]);
-                    msg = string.Format("Front Base - Jumping To EC_Mode", new object[0]);
+                    msg = "Front Base - Jumping To EC_Mode";
                     this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Red });
                     Thread.Sleep(500);
                     pData[0] = 0xbb;
@@ -1170,7 +1170,7 @@ namespace EP_USB_TEST
                     b_ok = this.m_usb.CmdWriteEx(pData);
                     if (!b_ok)
                     {
-                        msg = string.Format("Front Base - Jumped To EC_Mode Failed", new object[0]);
+                        msg = "Front Base - Jumped To EC_Mode Failed";
                         this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Red });
                     }
                     else
@@ -1178,7 +1178,7 @@ namespace EP_USB_TEST
                         this.m_usb.Close();
                         this.m_bUsbConnected = false;
                         Thread.Sleep(0x3e8);
-                        msg = string.Format("Front Base - Wait For USB Enumeration ", new object[0]);
+                        msg = "Front Base - Wait For USB Enumeration ";
                         for (timeout = 0; timeout < 15; timeout++)
                         {
                             msg = msg + ".";
@@ -1197,7 +1197,7 @@ namespace EP_USB_TEST
                         }
                         if (!this.m_bUsbConnected && (timeout >= 15))
                         {
-                            msg = string.Format("Front Base - EC_Mode Init Failed", new object[0]);
+                            msg = "Front Base - EC_Mode Init Failed";
                             this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Red });
                         }
                         else
@@ -1214,12 +1214,12 @@ namespace EP_USB_TEST
                             if (pData[1] == 0xec)
                             {
                                 this.Invoke(new UpBlockProgressDelegate(this.UpBlockProgressMax), new object[] { 300 });
-                                msg = string.Format("Front Base - EC_Mode Pass !", new object[0]);
+                                msg = "Front Base - EC_Mode Pass !";
                                 this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Gray });
                             }
                             else
                             {
-                                msg = string.Format("Front Base - Not In EC_Mode", new object[0]);
+                                msg = "Front Base - Not In EC_Mode";
                                 this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Red });
                             }
                             this.m_usb.Close();
