@@ -13,7 +13,7 @@ namespace EP_USB_TEST
     public class MainForm : Form
     {
         private const int MAX_CMD_FRAME = 6;
-        public const int m_nENumTiMeOuT = 15;
+        public const int m_nEnumTimeOut = 15;
         public const uint u32MaxBufferSize = 0x40;
         private Point mouseOffset;
         private bool isMouseDown;
@@ -828,7 +828,7 @@ namespace EP_USB_TEST
             uint value = 0;
             uint pData = 0;
             byte fw_version = 0;
-            byte[] buffer2 = new byte[6];
+            byte[] buffer2 = new byte[MAX_CMD_FRAME];
             try
             {
                 path = this.m_strFilename + ".H00";
@@ -912,7 +912,7 @@ namespace EP_USB_TEST
                 byte b_Bank;
                 byte[] wBuf = new byte[513];
                 byte[] rBuf = new byte[0x200];
-                byte[] pData = new byte[6];
+                byte[] pData = new byte[MAX_CMD_FRAME];
                 byte reg_read_result = 0;
                 bool b_ok;
                 bool bIsAnyICP = false;
@@ -1001,7 +1001,7 @@ namespace EP_USB_TEST
                                     this.m_bUsbConnected = false;
                                     Thread.Sleep(0x3e8);
                                     msg = "Front Base - Wait For USB Enumeration ";
-                                    for (timeout = 0; timeout < 15; timeout++)
+                                    for (timeout = 0; timeout < m_nEnumTimeOut; timeout++)
                                     {
                                         msg = msg + ".";
                                         this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Gray });
@@ -1022,7 +1022,7 @@ namespace EP_USB_TEST
                                         }
                                         Thread.Sleep(0x3e8);
                                     }
-                                    if (!this.m_bUsbConnected && (timeout >= 15))
+                                    if (!this.m_bUsbConnected && (timeout >= m_nEnumTimeOut))
                                     {
                                         msg = "Front Base - ICP_Mode Init Failed";
                                         this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Red });
@@ -1179,7 +1179,7 @@ namespace EP_USB_TEST
                         this.m_bUsbConnected = false;
                         Thread.Sleep(0x3e8);
                         msg = "Front Base - Wait For USB Enumeration ";
-                        for (timeout = 0; timeout < 15; timeout++)
+                        for (timeout = 0; timeout < m_nEnumTimeOut; timeout++)
                         {
                             msg = msg + ".";
                             this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Gray });
@@ -1195,7 +1195,7 @@ namespace EP_USB_TEST
                             }
                             Thread.Sleep(0x3e8);
                         }
-                        if (!this.m_bUsbConnected && (timeout >= 15))
+                        if (!this.m_bUsbConnected && (timeout >= m_nEnumTimeOut))
                         {
                             msg = "Front Base - EC_Mode Init Failed";
                             this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Red });
