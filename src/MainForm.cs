@@ -113,8 +113,8 @@ namespace EP_USB_TEST
         {
             try
             {
-                ushort content1bank_addr_start = 0x3f;
-                ushort content1bank_addr_end = 0x38;
+                ushort skip_block_last = 0x3f;
+                ushort skip_block_first = 0x38;
                 byte index;
                 ushort offset = 0;
                 string msg;
@@ -127,13 +127,13 @@ namespace EP_USB_TEST
                 int i = 0;
                 uint burst_size = 0x20;
                 uint ret = 0;
-                byte[] tier_buf = new byte[burst_size];
+                byte[] burst_buf = new byte[burst_size];
                 int size_written = 0;
                 int total_size = 0;
-                uint use_fw98 = 170;
-                uint use_emcctrl4_load_start = 170;
-                uint pre_jump_bank_buffer = 1;
-                uint cur_jump_bank_buffer = 0;
+                uint jump2bb_value = 170;
+                uint jump2ec_value = 170;
+                uint enter_icp_value = 1;
+                uint item_value = 0;
 
                 this.Invoke(new UpBlockProgressDelegate(this.UpBlockProgressMax), new object[] { 100 });
                 this.Invoke(new UpBlockProgressDelegate(this.UpBlockProgress), new object[] { 5 });
@@ -187,22 +187,22 @@ namespace EP_USB_TEST
                 // after 500 ms. Any other value aborts the update.
                 do
                 {
-                    ret = AcpiGet(this.m_idChkCodeSpace, ref cur_jump_bank_buffer);
+                    ret = AcpiGet(this.m_idChkCodeSpace, ref item_value);
                     if (ret == 0)
                     {
                         throw new Exception("Front Base - Could Not Find FrontBase !");
                     }
-                    if (cur_jump_bank_buffer == 0xbb)
+                    if (item_value == 0xbb)
                     {
                         this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { "Front Base -  (((( ICP_Mode ))))", Color.Gray });
                         break;
                     }
-                    if (cur_jump_bank_buffer != 0xec)
+                    if (item_value != 0xec)
                     {
                         throw new Exception("Front Base - Image Has Damaged");
                     }
                     this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { "Front Base - Jumping To ICP_Mode", Color.Gray });
-                    ret = AcpiSet(this.m_idJump2BB, use_fw98);
+                    ret = AcpiSet(this.m_idJump2BB, jump2bb_value);
                     if (ret == 0)
                     {
                         throw new Exception("Front Base - Execute 'Jump2BB' Command Has Failed !");
@@ -210,14 +210,14 @@ namespace EP_USB_TEST
                     Thread.Sleep(0x1f4);
                     i++;
                 }
-                while ((cur_jump_bank_buffer == 0xec) && (i <= 3));
+                while ((item_value == 0xec) && (i <= 3));
                 if (i > 3)
                 {
                     throw new Exception("Front Base - Jumped to ICP Failed");
                 }
                 // Sent only after the device reports bootloader mode. Block writes depend on this
                 // command succeeding.
-                ret = AcpiSet(this.m_idEnterIcp, pre_jump_bank_buffer);
+                ret = AcpiSet(this.m_idEnterIcp, enter_icp_value);
                 if (ret == 0)
                 {
                     msg = "Front Base - Execute 'Enter Icp' Command Has Failed ! ";
@@ -272,22 +272,22 @@ namespace EP_USB_TEST
                         // Blocks 0x38 through 0x3F (addresses 0x7000..0x7FFF) are skipped in every
                         // image. size_written is still advanced for them, so progress keeps moving
                         // across the gap.
-                        if ((bank < content1bank_addr_end) || (bank > content1bank_addr_start))
+                        if ((bank < skip_block_first) || (bank > skip_block_last))
                         {
-                            cur_jump_bank_buffer = bank;
+                            item_value = bank;
                             if (index == 1)
                             {
                                 // The block index sent to the device carries the image number.
                                 // Image 0 uses 0x00..0x3F, image 1 adds 0x40 and image 2 adds
                                 // 0x80. Block 0x41 of image 1 is therefore sent as 0x81.
-                                cur_jump_bank_buffer += 0x40;
+                                item_value += 0x40;
                             }
                             else if (index == 2)
                             {
-                                cur_jump_bank_buffer += 0x80;
+                                item_value += 0x80;
                             }
                            
-                            ret = AcpiSet(this.m_idBlockIdx, cur_jump_bank_buffer);
+                            ret = AcpiSet(this.m_idBlockIdx, item_value);
                             if (ret == 0)
                             {
                                 throw new Exception("Front Base - Execute 'Set Block Idx' Command Has Failed !");
@@ -306,8 +306,8 @@ namespace EP_USB_TEST
                             // any call aborts the whole update.
                             for (int burst = 0; burst < (0x200 / ((int)burst_size)); burst++)
                             {
-                                Array.Copy(tw_buf, burst * burst_size, tier_buf, 0L, (int)burst_size);
-                                ret = AcpiSetBuffer(this.m_idSetBuffer, tier_buf, tier_buf.Length);
+                                Array.Copy(tw_buf, burst * burst_size, burst_buf, 0L, (int)burst_size);
+                                ret = AcpiSetBuffer(this.m_idSetBuffer, burst_buf, burst_buf.Length);
                                 if (ret == 0)
                                 {
                                     msg = string.Format("Front Base - wx Failed - Bk:{0:D} Adr:{1:X4}", (index + 1), offset);
@@ -324,7 +324,7 @@ namespace EP_USB_TEST
                 }
                 // m_idJump2EC holds the same ID as m_idJump2BB, and the value is the same 170:
                 // sent now, from the bootloader, the jump starts normal firmware.
-                ret = AcpiSet(this.m_idJump2EC, use_emcctrl4_load_start);
+                ret = AcpiSet(this.m_idJump2EC, jump2ec_value);
                 if (ret == 0)
                 {
                     throw new Exception("Front Base - Execute 'Jump To EC' Command Has Failed !");
@@ -900,8 +900,8 @@ namespace EP_USB_TEST
         {
             try
             {
-                ushort content1bank_addr_start = 0x3f;
-                ushort content1bank_addr_end = 0x38;
+                ushort skip_block_last = 0x3f;
+                ushort skip_block_first = 0x38;
                 byte bank;
                 ushort addr = 0;
                 string msg;
@@ -910,8 +910,8 @@ namespace EP_USB_TEST
                 ushort[] start_addr = new ushort[3];
                 ushort[] end_addr = new ushort[3];
                 byte b_Bank;
-                byte[] wBuf = new byte[513];
-                byte[] rBuf = new byte[0x200];
+                byte[] rBuf = new byte[513];
+                byte[] wBuf = new byte[0x200];
                 byte[] pData = new byte[MAX_CMD_FRAME];
                 byte reg_read_result = 0;
                 bool b_ok;
@@ -1075,10 +1075,10 @@ namespace EP_USB_TEST
                         // The same inclusive bound and 0x38..0x3F skip apply as on the ACPI path.
                         for (b_Bank = first_block; b_Bank <= last_block; b_Bank = (byte)(b_Bank + 1))
                         {
-                            if ((b_Bank < content1bank_addr_end) || (b_Bank > content1bank_addr_start))
+                            if ((b_Bank < skip_block_first) || (b_Bank > skip_block_last))
                             {
                                 addr = (ushort)(b_Bank * 0x200);
-                                Array.Copy(buf, addr, rBuf, 0, 0x200);
+                                Array.Copy(buf, addr, wBuf, 0, 0x200);
                                 this.Invoke(new UpBlockProgressDelegate(this.UpBlockProgress), new object[] { (int)b_Bank });
                                 // 0xAA sets the block start address, sent high byte first: 0x8200
                                 // becomes 0x82, 0x00.
@@ -1100,7 +1100,7 @@ namespace EP_USB_TEST
                                 }
                                 msg = string.Format("Front Base - Programming Bk:{0:D} Adr:{1:D03}", (bank + 1), (addr / 0x200));
                                 this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Gray });
-                                b_ok = this.m_usb.WriteBlock(rBuf, ref pData, ref reg_read_result);
+                                b_ok = this.m_usb.WriteBlock(wBuf, ref pData, ref reg_read_result);
                                 if (!b_ok)
                                 {
                                     msg = string.Format("Front Base - wx Failed - Bk:{0:D} Adr:{1:X4}", (bank + 1), addr);
@@ -1108,7 +1108,7 @@ namespace EP_USB_TEST
                                     is_fty = false;
                                     break;
                                 }
-                                b_ok = this.m_usb.ReadBlock(ref wBuf, ref pData, ref reg_read_result);
+                                b_ok = this.m_usb.ReadBlock(ref rBuf, ref pData, ref reg_read_result);
                                 if (!b_ok)
                                 {
                                     msg = string.Format("Front Base - [{0:D}] RBlock FAIL - B{1:D} Addr 0x{2:X4}", (bank + 1), bank, addr);
@@ -1117,12 +1117,12 @@ namespace EP_USB_TEST
                                     break;
                                 }
                                 // Read-back verification. The reply has one leading byte, so data
-                                // byte i is compared with wBuf[i + 1].
+                                // byte i is compared with rBuf[i + 1].
                                 for (i = 0; i < 0x200; i++)
                                 {
-                                    if (rBuf[i] != wBuf[i + 1])
+                                    if (wBuf[i] != rBuf[i + 1])
                                     {
-                                        msg = string.Format("Front Base - [{0:D}] VF FAIL - B{1:D} Addr0x{2:X4},W=0x{3:X2} R=0x{4:X2}", new object[] { (bank + 1), bank, addr + i, rBuf[i], wBuf[i + 1] });
+                                        msg = string.Format("Front Base - [{0:D}] VF FAIL - B{1:D} Addr0x{2:X4},W=0x{3:X2} R=0x{4:X2}", new object[] { (bank + 1), bank, addr + i, wBuf[i], rBuf[i + 1] });
                                         this.Invoke(new UpBlockMsgDelegate(this.UpBlockMsg), new object[] { msg, Color.Red });
                                         is_fty = false;
                                         // This break leaves only the compare loop. The remaining
